@@ -399,6 +399,7 @@ namespace Kies.Plugin.CrashBroker
                     {
                         if (con.DisplayVolumeName.ToUpper() == _displayNameDevice)
                         {
+                            _conInfo = con;
                             // The returned value is treated as a local file path and moved into
                             // the staging folder when it exists.
                             intsysTempPath = _deviceHelper.IsExistFileInDevice(con, devicePath.TrimStart('\\'), deviceFile, false, true);

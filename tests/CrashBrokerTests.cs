@@ -162,6 +162,22 @@ namespace Kies.Plugin.CrashBroker.Tests
             Assert.False(Directory.Exists(pass.Broker.PATH_PC + "\\Tst-Nothing"));
         }
 
+        [Fact]
+        public void GetLogFromTargetReportsAFileOfThePhonesOwnVolume()
+        {
+            Pass pass = Run(Phone("Tst-Get", "", "INTSYS/Info/build.txt"));
+            List<string> reports = new List<string>();
+
+            pass.Broker.GetLogFromTarget("\\Info\\build.txt", info =>
+            {
+                reports.Add(info.Status + (info.FileInfo == null ? "" : " " + info.FileInfo.Path + " " + info.FileInfo.Size));
+                return true;
+            });
+            pass.Phone.RunQueue();
+
+            Assert.Equal(new[] { "FILE_INFO \\Info\\build.txt 21", "COMPLETE" }, reports);
+        }
+
         // The rules that the jobs rest on.
 
         [Fact]
