@@ -5,7 +5,6 @@ using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
-using Kies.Interface.DeviceDataService;
 using Stubs;
 
 namespace Kies.Plugin.CrashBroker.Tests
