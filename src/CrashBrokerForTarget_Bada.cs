@@ -121,9 +121,10 @@ namespace Kies.Plugin.CrashBroker
                     {
                         if (_deviceHelper != null)
                         {
-                            // Each listing of a crash folder decrements this counter. Transfers
-                            // start only when the last pending listing completes, so every listed
-                            // file has had its size recorded before any copy begins.
+                            // Each listing of a crash folder decrements this counter, and so does
+                            // the end of StartCrashBroker, which holds one count of its own.
+                            // Transfers start only when the last pending count is gone, so every
+                            // listed file has had its size recorded before any copy begins.
                             _listFolderCnt--;
 
                             if (!Directory.Exists(_CrashLogFilePath))
@@ -144,8 +145,8 @@ namespace Kies.Plugin.CrashBroker
                                 for (int i = 0; i < _transferFiles.Count; i++)
                                 {
                                     TransferFile transferFile = _transferFiles[i];
-                                    // Files the phone never reported (size still 0) stay in
-                                    // _listedFiles and are never copied.
+                                    // Files the phone never reported, or reported empty, stay
+                                    // in _listedFiles and are never copied.
                                     if (transferFile.fileSize > 0)
                                     {
                                         _deviceHelper.TransferToPC(
@@ -160,11 +161,22 @@ namespace Kies.Plugin.CrashBroker
                                 }
                             }
 
+                            // No listed file was found to copy, so Callback_TransferToPC will never
+                            // run. The dump alone, if any, is zipped and reported now.
+                            if ((_transferFiles.Count == 0) && (OnTransferPC_Finished != null))
+                            {
+                                if (_transferDeviceCrash == true)
+                                {
+                                    RunCrashCompress();
+                                }
+                                OnTransferPC_Finished(this);
+                            }
+
                         }
                     }
                     else if (info.Status == CallStatus.FILE_INFO)
                     {
-                        if (info.FileInfo != null)
+                        if ((info.FileInfo != null) && (info.FileInfo.Size > 0))
                         {
                             for (int i = 0; i < _listedFiles.Count; i++)
                             {
@@ -256,8 +268,9 @@ namespace Kies.Plugin.CrashBroker
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada> Callback_Trans : error => {0}", e.Message));
                 return false;
             }
 
@@ -325,9 +338,10 @@ namespace Kies.Plugin.CrashBroker
                     {
                         _deviceHelper.ListFile(_conInfo, pathLog, callback);
                     }
-                    catch
+                    catch (Exception e)
                     {
-
+                        THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada> GetLogFromTarget : error => {0}", e.Message));
+                        callback(new CallbackInfo { Status = CallStatus.COMPLETE, Error = CallError.FAIL });
                     }
                 }
             }
@@ -391,6 +405,10 @@ namespace Kies.Plugin.CrashBroker
 
                 string appLocalPath = string.Empty;
                 Random random = new Random();
+
+                // This run holds one count of its own until every volume's crash folders are
+                // counted, so listings that complete earlier cannot start the transfers too soon.
+                _listFolderCnt++;
                 foreach (IDeviceConnectionInfo con in _deviceHelper.Device.DeviceConnectionList)
                 {
                     // Only connections that cannot be browsed are searched. They are matched by
@@ -514,6 +532,7 @@ namespace Kies.Plugin.CrashBroker
                                         }
                                     }
                                 }
+                                readFile.Close();
 
                                 // Listing starts only after the whole file has been read, so every
                                 // folder is already counted first.
@@ -592,6 +611,7 @@ namespace Kies.Plugin.CrashBroker
                                         }
                                     }
                                 }
+                                readFile.Close();
 
                                 for (int tfp = 0; tfp < crashHasDir.Count; tfp++)
                                 {
@@ -606,7 +626,7 @@ namespace Kies.Plugin.CrashBroker
 
                 // No app crash folders were found. The dump alone, if any, is zipped and reported
                 // now, because Callback_TransferToPC will never run.
-                if (_listFolderCnt <= 0)
+                if ((_listedFiles.Count == 0) && (_transferFiles.Count == 0))
                 {
                     THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada> StartCrashBroker : Section area 1")); 
                     
@@ -631,6 +651,12 @@ namespace Kies.Plugin.CrashBroker
                         }
                         OnTransferPC_Finished(this);
                     }
+                }
+                else
+                {
+                    // The run's own count is released as a completed listing is, so the transfers
+                    // start here if every folder's listing has already completed.
+                    Callback_ListFiles(new CallbackInfo { Status = CallStatus.COMPLETE });
                 }
             }
             catch (Exception e)

@@ -1,8 +1,9 @@
 // Stands in for the phone that the host program connects: a folder of this machine plays it.
 // Each volume is a subfolder named by its DisplayVolumeName. phone.txt in the folder holds
 // key=value lines: ModelName, FirmwareVersion, profile values as Section.Number (Device.62),
-// Volumes (the volumes in the order the phone lists them, comma separated) and Browsable (those
-// of them that can be browsed).
+// Volumes (the volumes in the order the phone lists them, comma separated), Browsable (those
+// of them that can be browsed) and AnswersAtOnce (yes: it answers each call before the call
+// returns, as a phone answering on its own thread may).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -60,13 +61,23 @@ namespace Stubs
 
         /// <summary>
         /// Carries out the queued calls in order, calls queued by their callbacks included, until
-        /// none is left. A phone answers after the call has returned, never inside it.
+        /// none is left. Unless AnswersAtOnce is yes, the phone answers after the call has
+        /// returned, never inside it.
         /// </summary>
         public void RunQueue()
         {
             while (_calls.Count > 0)
             {
                 _calls.Dequeue()();
+            }
+        }
+
+        private void Answer(Action call)
+        {
+            _calls.Enqueue(call);
+            if (Setting("AnswersAtOnce") == "yes")
+            {
+                RunQueue();
             }
         }
 
@@ -95,13 +106,13 @@ namespace Stubs
         public void ListAllFiles(IDeviceConnectionInfo conInfo, string folder, ExecCallback callback)
         {
             string localPath = LocalPath(conInfo, folder);
-            _calls.Enqueue(() => Report(conInfo, Directory.Exists(localPath) ? Directory.GetFiles(localPath, "*", SearchOption.AllDirectories) : null, callback));
+            Answer(() => Report(conInfo, Directory.Exists(localPath) ? Directory.GetFiles(localPath, "*", SearchOption.AllDirectories) : null, callback));
         }
 
         public void ListFile(IDeviceConnectionInfo conInfo, string path, ExecCallback callback)
         {
             string localPath = LocalPath(conInfo, path);
-            _calls.Enqueue(() => Report(conInfo, File.Exists(localPath) ? new[] { localPath } : null, callback));
+            Answer(() => Report(conInfo, File.Exists(localPath) ? new[] { localPath } : null, callback));
         }
 
         /// <summary>
@@ -124,7 +135,7 @@ namespace Stubs
         public void TransferToPC(IDeviceConnectionInfo conInfo, string sourcePath, ulong fileSize, string targetPath, ExecCallback callback, bool option)
         {
             string localPath = LocalPath(conInfo, sourcePath);
-            _calls.Enqueue(() =>
+            Answer(() =>
             {
                 CallError error = CallError.NONE;
                 try
@@ -151,7 +162,7 @@ namespace Stubs
         public void Delete(IDeviceConnectionInfo conInfo, string path, ExecCallback callback, object userData)
         {
             string localPath = LocalPath(conInfo, path);
-            _calls.Enqueue(() =>
+            Answer(() =>
             {
                 File.Delete(localPath);
                 if (callback != null)

@@ -194,6 +194,45 @@ namespace Kies.Plugin.CrashBroker.Tests
         }
 
         [Fact]
+        public void CrashFoldersWithNothingToCopyStillFinish()
+        {
+            // The listed folder is not on the phone: only the dump is zipped.
+            Pass pass = Run(Phone("Tst-Missing", "", "INTSYS/Log/debug.txt", "OSP/Crash/AppCrashList.txt=/OSP/Apps/pkgA/Crash"));
+
+            Assert.Equal("debug.txt", Assert.Single(pass.Entries).Key);
+            Assert.Equal(1, pass.Finished);
+
+            // An empty stackframe.txt is left out and left on the phone.
+            string folder = Phone("Tst-Empty", "", "OSP/Crash/AppCrashList.txt=/OSP/Apps/pkgA/Crash",
+                "OSP/Apps/pkgA/Crash/crashinfo.txt", "OSP/Apps/pkgA/Crash/stackframe.txt=");
+
+            pass = Run(folder);
+
+            Assert.StartsWith("pkgA_crashinfo_", Assert.Single(pass.Entries).Key);
+            Assert.True(File.Exists(Path.Combine(folder, "OSP/Apps/pkgA/Crash/stackframe.txt")));
+            Assert.Equal(1, pass.Finished);
+        }
+
+        [Fact]
+        public void PhoneThatAnswersAtOnceGetsEachFileCopiedOnce()
+        {
+            string folder = Phone("Tst-AtOnce", "", "INTSYS/Log/debug.txt",
+                "OSP/Crash/AppCrashList.txt=/OSP/Apps/pkgA/Crash\n/MOUNT/MMC/x/y/pkgC/Crash\n",
+                "OSP/Apps/pkgA/Crash/crashinfo.txt", "OSP/Apps/pkgA/Crash/stackframe.txt",
+                "EXTSYS/badaApp/pkgC/Crash/crashinfo.txt", "EXTSYS/badaApp/pkgC/Crash/stackframe.txt");
+            File.AppendAllText(Path.Combine(folder, "phone.txt"), "\nAnswersAtOnce=yes");
+
+            Pass pass = Run(folder);
+
+            AssertCollected(pass, folder, "pkgA", "OSP/Apps/pkgA/Crash");
+            AssertCollected(pass, folder, "pkgC", "EXTSYS/badaApp/pkgC/Crash");
+            Assert.Equal(5, pass.Entries.Count);
+            Assert.Equal(4, pass.Progress.Count);
+            Assert.Equal(1, pass.Finished);
+            Assert.Equal(5, pass.Count);
+        }
+
+        [Fact]
         public void VolumesThatCanBeBrowsedAreSkipped()
         {
             string folder = Phone("Tst-Browsed", "INTSYS,OSP", "INTSYS/Log/debug.txt",
