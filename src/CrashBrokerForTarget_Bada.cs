@@ -280,7 +280,7 @@ namespace Kies.Plugin.CrashBroker
         public bool RunCrashCompress()
         {
             THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada>RunCrashCompress(+)"));
-            FastZip compFile = new FastZip();
+            FastZip fastZip = new FastZip();
 
             string firmwareVer = _deviceHelper.Device.FirmwareVersion;
             
@@ -294,15 +294,15 @@ namespace Kies.Plugin.CrashBroker
             // itself. The name is built from the sanitised model, the sanitised firmware and a
             // local timestamp to the second. Two runs within the same second would produce the
             // same name.
-            string dbpath = string.Format(@"{0}\bada#crashlog#NULL#{1}#{2}#11111111111111111111111111111111#{3}.zip", PATH_PC, ToFileNamePart(_deviceHelper.Device.ModelName), ToFileNamePart(firmwareVer), DateTime.Now.ToString("yyyyMMddHHmmss"));
+            string zipPath = string.Format(@"{0}\bada#crashlog#NULL#{1}#{2}#11111111111111111111111111111111#{3}.zip", PATH_PC, ToFileNamePart(_deviceHelper.Device.ModelName), ToFileNamePart(firmwareVer), DateTime.Now.ToString("yyyyMMddHHmmss"));
 
             try
             {
                 // The call is non-recursive with no file filter, so only files directly inside
                 // _CrashLogFilePath are packed.
-                compFile.CreateZip(dbpath, _CrashLogFilePath, false, null);
-                THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada>RunCrashCompress Zip => compFile : {0} - path : {1}", dbpath, _CrashLogFilePath));
-                _logFiles.Add(dbpath);
+                fastZip.CreateZip(zipPath, _CrashLogFilePath, false, null);
+                THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada>RunCrashCompress Zip => fastZip : {0} - path : {1}", zipPath, _CrashLogFilePath));
+                _logFiles.Add(zipPath);
             }
             catch (Exception e)
             {
@@ -427,18 +427,18 @@ namespace Kies.Plugin.CrashBroker
                             {
                                 THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada> StartCrashBroker : IntSysTempPath is {0}", intsysTempPath));
 
-                                string dirPc = _CrashLogFilePath + "\\" + ToFileNamePart(deviceFile);
+                                string filePc = _CrashLogFilePath + "\\" + ToFileNamePart(deviceFile);
 
-                                if (File.Exists(dirPc))
+                                if (File.Exists(filePc))
                                 {
-                                    File.Delete(dirPc);
+                                    File.Delete(filePc);
                                 }
 
                                 // The copy on the phone is deleted even when no local file exists
                                 // to move.
                                 if (File.Exists(intsysTempPath) == true)
                                 {
-                                    File.Move(intsysTempPath, dirPc);
+                                    File.Move(intsysTempPath, filePc);
                                     _transferDeviceCrash = true;
                                 }
 
@@ -469,7 +469,7 @@ namespace Kies.Plugin.CrashBroker
 
                             if (!string.IsNullOrEmpty(appLocalPath) && File.Exists(appLocalPath) == true)
                             {
-                                List<String> crashHasDir = new List<String>();
+                                List<String> crashDirs = new List<String>();
 
                                 StreamReader readFile = File.OpenText(appLocalPath);
                                 string textRead = null;
@@ -478,22 +478,22 @@ namespace Kies.Plugin.CrashBroker
                                     THNRLogger.OutputDebugString(string.Format("[jdoe]<Bada> Read internal app Crash ==> {0}", textRead));
 
                                     textRead = textRead.Replace("/", "\\").TrimStart('\\').TrimEnd('\\');
-                                    string[] subA = textRead.Split('\\');
+                                    string[] segments = textRead.Split('\\');
 
                                     // Lines must have at least 3 segments, with index 2 taken as
                                     // the package name. The leading volume segment is dropped to
                                     // form the path on that connection.
-                                    if (subA.Length >= 3)
+                                    if (segments.Length >= 3)
                                     {
                                         // FirstName 'OSP'
-                                        int appPkgStep = 2;    // appPkgName index step.
+                                        int appPkgIndex = 2;
 
-                                        if (subA[0].ToUpper().Equals(_displayNameAppInt) == true)
+                                        if (segments[0].ToUpper().Equals(_displayNameAppInt) == true)
                                         {
                                             textRead = string.Empty;
-                                            for (int aI = 1; aI < subA.Length; aI++)
+                                            for (int i = 1; i < segments.Length; i++)
                                             {
-                                                textRead = textRead + subA[aI] + "\\";
+                                                textRead = textRead + segments[i] + "\\";
                                             }
                                             textRead = textRead.TrimEnd('\\');
 
@@ -504,7 +504,7 @@ namespace Kies.Plugin.CrashBroker
                                             // still collide if the numbers repeat.
                                             int rndNum = random.Next(0, 10000);
 
-                                            string packageName = ToFileNamePart(subA[appPkgStep]);
+                                            string packageName = ToFileNamePart(segments[appPkgIndex]);
 
                                             TransferFile tmpTransferInfo1 = default(TransferFile);
                                             tmpTransferInfo1.conInfo = con;
@@ -522,7 +522,7 @@ namespace Kies.Plugin.CrashBroker
 
                                             _listedFiles.Add(tmpTransferInfo2);
 
-                                            crashHasDir.Add(textRead);
+                                            crashDirs.Add(textRead);
 
                                             // One increment per crash folder is matched by one
                                             // COMPLETE in Callback_ListFiles. It must be increased
@@ -536,9 +536,9 @@ namespace Kies.Plugin.CrashBroker
 
                                 // Listing starts only after the whole file has been read, so every
                                 // folder is already counted first.
-                                for (int tfp = 0; tfp < crashHasDir.Count; tfp++)
+                                for (int i = 0; i < crashDirs.Count; i++)
                                 {
-                                    _deviceHelper.ListAllFiles(con, crashHasDir[tfp], Callback_ListFiles);
+                                    _deviceHelper.ListAllFiles(con, crashDirs[i], Callback_ListFiles);
                                 }
                             }
                         }
@@ -558,7 +558,7 @@ namespace Kies.Plugin.CrashBroker
 
                             if (!string.IsNullOrEmpty(appLocalPath) && File.Exists(appLocalPath) == true)
                             {
-                                List<String> crashHasDir = new List<String>();
+                                List<String> crashDirs = new List<String>();
 
                                 StreamReader readFile = File.OpenText(appLocalPath);
                                 string textRead = null;
@@ -567,29 +567,29 @@ namespace Kies.Plugin.CrashBroker
                                     THNRLogger.OutputDebugString(string.Format("[jdoe]<Bada> Read external app Crash ==> {0}", textRead));
 
                                     textRead = textRead.Replace("/", "\\").TrimStart('\\').TrimEnd('\\');
-                                    string[] subA = textRead.Split('\\');
+                                    string[] segments = textRead.Split('\\');
 
                                     // External paths look like MOUNT\MMC\x\y\package\...; index 4
                                     // is the package. The first four segments are replaced by the
                                     // badaApp prefix used on the external connection.
-                                    if (subA.Length >= 5)
+                                    if (segments.Length >= 5)
                                     {
-                                        int appPkgStep = 4;    // appPkgName index step.
+                                        int appPkgIndex = 4;
 
-                                        if ((subA[0].ToUpper().Equals("MOUNT") == true) &&
-                                            (subA[1].ToUpper().Equals("MMC") == true))
+                                        if ((segments[0].ToUpper().Equals("MOUNT") == true) &&
+                                            (segments[1].ToUpper().Equals("MMC") == true))
                                         {
                                             textRead = string.Empty;
-                                            for (int aI = 4; aI < subA.Length; aI++)
+                                            for (int i = 4; i < segments.Length; i++)
                                             {
-                                                textRead = textRead + subA[aI] + "\\";
+                                                textRead = textRead + segments[i] + "\\";
                                             }
                                             textRead = @"badaApp\" + textRead.TrimEnd('\\');
 
 
                                             int rndNum = random.Next(0, 10000);
 
-                                            string packageName = ToFileNamePart(subA[appPkgStep]);
+                                            string packageName = ToFileNamePart(segments[appPkgIndex]);
 
                                             TransferFile tmpTransferInfo1 = default(TransferFile);
                                             tmpTransferInfo1.conInfo = con;
@@ -605,7 +605,7 @@ namespace Kies.Plugin.CrashBroker
 
                                             _listedFiles.Add(tmpTransferInfo2);
 
-                                            crashHasDir.Add(textRead);
+                                            crashDirs.Add(textRead);
 
                                             _listFolderCnt++;
                                         }
@@ -613,9 +613,9 @@ namespace Kies.Plugin.CrashBroker
                                 }
                                 readFile.Close();
 
-                                for (int tfp = 0; tfp < crashHasDir.Count; tfp++)
+                                for (int i = 0; i < crashDirs.Count; i++)
                                 {
-                                    _deviceHelper.ListAllFiles(con, crashHasDir[tfp], Callback_ListFiles);
+                                    _deviceHelper.ListAllFiles(con, crashDirs[i], Callback_ListFiles);
                                 }
                             }
                         }
