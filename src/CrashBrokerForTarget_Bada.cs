@@ -287,8 +287,7 @@ namespace Kies.Plugin.CrashBroker
             // Only the part before the first '/' is kept. For example, "A/B/C" becomes "A".
             if (firmwareVer.Contains('/'))
             {
-                String[] strSplit = firmwareVer.Split('/');
-                firmwareVer = strSplit[0];
+                firmwareVer = firmwareVer.Split('/')[0];
             }
             // The archive goes in PATH_PC, outside the folder being zipped, so it never contains
             // itself. The name is built from the sanitised model, the sanitised firmware and a
@@ -622,7 +621,7 @@ namespace Kies.Plugin.CrashBroker
                     }
                 }
 
-                THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada> StartCrashBroker : _listFolderCnt is {0}", _listFolderCnt.ToString()));
+                THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada> StartCrashBroker : _listFolderCnt is {0}", _listFolderCnt));
 
                 // No app crash folders were found. The dump alone, if any, is zipped and reported
                 // now, because Callback_TransferToPC will never run.
@@ -643,7 +642,7 @@ namespace Kies.Plugin.CrashBroker
                             // RunCrashCompress normally removes it first, so the folder usually
                             // does not exist here.
                             Directory.Delete(_CrashLogFilePath);
-                            THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada> StartCrashBroker : delete {0} and debug.txt exist is {1}", _CrashLogFilePath, _transferDeviceCrash.ToString()));
+                            THNRLogger.OutputDebugString(string.Format("[jdoe]<Crash_Bada> StartCrashBroker : delete {0} and debug.txt exist is {1}", _CrashLogFilePath, _transferDeviceCrash));
                         }
                         else
                         {
